@@ -1,3 +1,5 @@
+using System;
+
 namespace DelegatedAuthenication
 {
     public abstract class Configuration
@@ -6,20 +8,26 @@ namespace DelegatedAuthenication
         /// Endpoint that starts the PKCE flow and returns the session cookie, replyTo address and
         /// authenticity token.
         /// </summary>
-        public const string NmvsAuthorizationUri = "https://ws-auth-prod-at.nmvs.eu:8462/WS_AUTH/services/authorize";
+        public static readonly string NmvsAuthorizationUri = Setting("NMVS_AUTHORIZATION_URI", "https://ws-auth-prod-at.nmvs.eu:8462/WS_AUTH/services/authorize");
         /// <summary>
         /// Base for both the redirect_uri (with "/index.html") and the final page URL; it must have
         /// no trailing slash.
         /// </summary>
-        public const string NamsBaseUri = "https://nams-prod-at.nmvs.eu/web/app";
-        public const string Username = "NMVO/AMVS-EXAMPLEUSER";
-        public const string Password = "YOUR_PASSWORD";
-        public const string CertificatePath = @"C:\Users\example.user\Documents\AMVS-EXAMPLEUSER.p12";
-        public const string CertificatePassword = "YOUR_CERTIFICATE_PASSWORD";
-        public const string BrowserPath = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
+        public static readonly string NamsBaseUri = Setting("NAMS_BASE_URI", "https://nams-prod-at.nmvs.eu/web/app");
+        public static readonly string Username = Setting("NMVS_USERNAME", "NMVO/AMVS-EXAMPLEUSER");
+        public static readonly string Password = Setting("NMVS_PASSWORD", "YOUR_PASSWORD");
+        public static readonly string CertificatePath = Setting("NMVS_CERTIFICATE_PATH", @"C:\Users\example.user\Documents\AMVS-EXAMPLEUSER.p12");
+        public static readonly string CertificatePassword = Setting("NMVS_CERTIFICATE_PASSWORD", "YOUR_CERTIFICATE_PASSWORD");
+        public static readonly string BrowserPath = Setting("BROWSER_PATH", @"C:\Program Files\Google\Chrome\Application\chrome.exe");
         /// <summary>
         /// Must start with '/' since it is appended straight to NamsBaseUri.
         /// </summary>
         public const string targetLocation = "/alert";
+
+        /// <summary>
+        /// The environment variable's value when it is set, else the fallback written here.
+        /// </summary>
+        private static string Setting(string name, string fallback) =>
+            Environment.GetEnvironmentVariable(name) ?? fallback;
     }
 }

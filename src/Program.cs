@@ -16,9 +16,7 @@ namespace DelegatedAuthenication
 
             using var scope = services.CreateScope();
             var program = scope.ServiceProvider.GetRequiredService<AuthenticationProgram>();
-            // The location is passed literally here, so Configuration.targetLocation does not take
-            // effect.
-            await program.AuthenticateAndNavigateAsync("/alert");
+            await program.AuthenticateAndNavigateAsync(Configuration.targetLocation);
         }
     }
 }
