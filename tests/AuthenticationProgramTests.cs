@@ -1,9 +1,13 @@
 using System;
+using System.Buffers.Text;
 using System.Collections.Generic;
-using System.Linq;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -125,6 +129,54 @@ namespace DelegatedAuthenication.Tests
             var failure = Assert.IsType<AuthenticationException>(error);
             foreach (var part in expected)
                 Assert.Contains(part, failure.InnerException!.Message);
+        }
+
+        /// <summary>
+        /// Runs the built program as its users do, with the environment that stubs/with-auth-server
+        /// exported plus the given overrides, and returns its exit code and all it printed.
+        /// </summary>
+        private static (int ExitCode, string Output) RunProgram(string? variable = null, string? value = null)
+        {
+            var startInfo = new ProcessStartInfo("dotnet", typeof(Program).Assembly.Location)
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            if (variable is not null) startInfo.Environment[variable] = value;
+            using var process = Process.Start(startInfo)!;
+            var errors = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output + errors.Result);
+        }
+
+        [Fact]
+        public void LogsInAndOpensTheBrowserWithIssuedCodeAndItsVerifier()
+        {
+            var (exitCode, output) = RunProgram();
+
+            Assert.True(exitCode == 0, output);
+            var opened = Regex.Match(output,
+                @"browser opened: https://nams-prod-at\.nmvs\.eu/web/app/alert#x-nams-delegated-login-flow" +
+                @"&x-nams-delegated-login-flow-code=(\S+)&x-nams-delegated-login-flow-code-verifier=(\S+)");
+            Assert.True(opened.Success, output);
+            var verifier = opened.Groups[2].Value;
+            Assert.Matches("^[A-Za-z0-9_-]{128}$", verifier);
+            var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+            var serverLog = File.ReadAllText(Environment.GetEnvironmentVariable("AUTH_SERVER_LOG")!);
+            Assert.Contains($"issued code {opened.Groups[1].Value} for code_challenge {challenge}", serverLog);
+        }
+
+        [Theory]
+        [InlineData("NMVS_PASSWORD", "wrong-password", "Expected redirect (303) but got Unauthorized")]
+        [InlineData("NMVS_CERTIFICATE_PASSWORD", "wrong-password", "Failed to load client certificate")]
+        [InlineData("BROWSER_PATH", "/nonexistent/browser", "Failed to launch browser")]
+        public void FailureEndsTheProgramNamingItsCause(string variable, string value, string cause)
+        {
+            var (exitCode, output) = RunProgram(variable, value);
+
+            Assert.NotEqual(0, exitCode);
+            Assert.Contains(cause, output);
         }
     }
 }
