@@ -40,7 +40,7 @@ namespace DelegatedAuthenication
             _httpClient = httpClient ?? CreateHttpClient();
         }
 
-        public async Task AuthenticateAndNavigateAsync(string targetLocation = "/alert")
+        public async Task AuthenticateAndNavigateAsync(string targetLocation = Configuration.targetLocation)
         {
             try
             {
